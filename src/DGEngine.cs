@@ -97,7 +97,8 @@ namespace CatchServerObj
                         // With no resolver, external entities and DTDs in the returned XML are not
                         // fetched.
                         reader.XmlResolver = null;
-                        while (reader.Read())
+                        reader.Read();
+                        while (!reader.EOF)
                         {
                             XmlNodeType nType = reader.NodeType;
                             if (nType == XmlNodeType.Element)
@@ -109,15 +110,18 @@ namespace CatchServerObj
                                     // takes the media path seen last; spots before any header get
                                     // an empty path.
                                     ParseHeader(reader.ReadOuterXml(), out numSpots, out mediaPath);
+                                    continue;
                                 }
                                 // If it is a spot node
                                 else if (reader.Name.Equals("spot"))
                                 {
-                                    // ReadOuterXml already moves the reader past the element, so
-                                    // the next Read continues after it.
+                                    // ReadOuterXml already moves the reader to the node after the
+                                    // element, so that node is examined next without another Read.
                                     AddAsset(reader.ReadOuterXml(), mediaPath);
+                                    continue;
                                 }
                             }
+                            reader.Read();
                         }
                         reader.Close();
                     }

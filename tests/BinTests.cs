@@ -1,0 +1,71 @@
+using System;
+using System.IO;
+using GrassValley.Mseries.AppServer;
+using GrassValley.Mseries.MediaMgr;
+using Stubs;
+using Xunit;
+
+namespace CatchServerObj.Tests
+{
+    public class BinTests
+    {
+        [Fact]
+        public void BinMonitorDeletesOldestClipsDownToCapacity()
+        {
+            AppServer appServer = new AppServer();
+            MediaStore store = appServer.GetMediaStore();
+            store.CreateBin("V:", Helpers.CATCH_BIN);
+            DateTime start = DateTime.Now.AddHours(-1);
+            store.AddClip(Helpers.ClipName(Helpers.CATCH_BIN, "~T1"), start);
+            store.AddClip(Helpers.ClipName(Helpers.CATCH_BIN, "~T2"), start);
+            for (int i = 0; i < 13; i++)
+            {
+                store.AddClip(Helpers.ClipName(Helpers.CATCH_BIN, "C" + i), start.AddMinutes(i + 1));
+            }
+
+            Helpers.Start(appServer, Helpers.WriteConfig("6"));
+
+            int count = 0;
+            Assert.True(Helpers.WaitUntil(() => { store.EnumerateAssets("V:", Helpers.CATCH_BIN, ref count); return count <= 6; }, 30));
+            Assert.Equal(5, count);
+            foreach (string clip in new string[] { "~T1", "~T2", "C10", "C11", "C12" })
+            {
+                Assert.True(store.AssetExists(Helpers.ClipName(Helpers.CATCH_BIN, clip)), clip);
+            }
+        }
+
+        [Fact]
+        public void WatcherFollowsSystemsTakenOutOfAndPutIntoTheFile()
+        {
+            DGServer dgOut = Helpers.StartDG(new string[0], new string[0], new string[0]);
+            DGServer dgIn = Helpers.StartDG(new string[] { Helpers.Spot("IN", "ISCI_IN", "in.mpg") }, new string[0], new string[0]);
+            AppServer appServer = new AppServer();
+            string cnfgFile = Helpers.WriteConfig("1000", dgOut.GetAddress(), Utils.DG_SYSTEM);
+            CatchServerObj engine = Helpers.Start(appServer, cnfgFile);
+
+            File.Copy(Helpers.WriteConfig("1000", dgIn.GetAddress(), Utils.DG_SYSTEM), cnfgFile, true);
+
+            string type = "", xml = "";
+            Assert.True(Helpers.WaitUntil(() => { engine.EnumerateAssets(dgIn.GetAddress(), out type, out xml); return type == Utils.DG_SYSTEM; }, 60));
+            Assert.Contains("<isci>ISCI_IN</isci>", xml);
+            engine.EnumerateAssets(dgOut.GetAddress(), out type, out xml);
+            Assert.Equal("", type);
+            Assert.Equal("", xml);
+            dgOut.Stop();
+            dgIn.Stop();
+        }
+
+        [Fact]
+        public void DeleteClipAnswersWhetherTheClipWasDeleted()
+        {
+            AppServer appServer = new AppServer();
+            MediaStore store = appServer.GetMediaStore();
+            CatchServerObj engine = Helpers.Start(appServer, Helpers.WriteConfig("1000"));
+            store.AddClip(Helpers.ClipName(Helpers.CATCH_BIN, "GONE"), DateTime.Now);
+
+            Assert.True(engine.GetMovieHelper().DeleteClip(Helpers.CATCH_BIN, "GONE"));
+            Assert.False(store.AssetExists(Helpers.ClipName(Helpers.CATCH_BIN, "GONE")));
+            Assert.False(engine.GetMovieHelper().DeleteClip(Helpers.CATCH_BIN, "GONE"));
+        }
+    }
+}
