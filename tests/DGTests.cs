@@ -12,7 +12,8 @@ namespace CatchServerObj.Tests
         [Fact]
         public void ServerListAnswersConfiguredSystemsAndMonitorPingsDG()
         {
-            // The spots have empty house ids, so they are listed and never ingested.
+            // The address is written with "http://" to have letters whose case can change; the spots
+            // have empty house ids, so they are listed and never ingested.
             string[] sd = { Helpers.Spot("", "SD1", "sd1.mpg") };
             string[] hd720p = { Helpers.Spot("", "HD720", "hd720.mpg") };
             string[] hd1080i = { Helpers.Spot("", "HD1080", "hd1080.mpg") };
