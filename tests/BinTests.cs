@@ -42,10 +42,12 @@ namespace CatchServerObj.Tests
             AppServer appServer = new AppServer();
             string cnfgFile = Helpers.WriteConfig("1000", dgOut.GetAddress(), Utils.DG_SYSTEM);
             CatchServerObj engine = Helpers.Start(appServer, cnfgFile);
+            string type = "", xml = "";
+            engine.EnumerateAssets(dgOut.GetAddress(), out type, out xml);
+            Assert.Equal(Utils.DG_SYSTEM, type);
 
             File.Copy(Helpers.WriteConfig("1000", dgIn.GetAddress(), Utils.DG_SYSTEM), cnfgFile, true);
 
-            string type = "", xml = "";
             Assert.True(Helpers.WaitUntil(() => { engine.EnumerateAssets(dgIn.GetAddress(), out type, out xml); return type == Utils.DG_SYSTEM; }, 60));
             Assert.Contains("<isci>ISCI_IN</isci>", xml);
             engine.EnumerateAssets(dgOut.GetAddress(), out type, out xml);
