@@ -19,9 +19,18 @@ namespace CatchServerObj
         }
 
         /// <summary>
+        /// Asks the engine's threads to end; they see it when they next wake.
+        /// </summary>
+        public void Stop()
+        {
+            m_stop = true;
+        }
+
+        /// <summary>
         /// Set by derived engines from their constructor arguments; GetAddress returns it unchanged
         /// and it is never assigned here.
         /// </summary>
         protected string m_address;    // Address of the Catch Server
+        protected bool m_stop = false;
     }
 }

@@ -334,7 +334,8 @@ namespace CatchServerObj
                 {
                     if (engine.GetAddress().Equals(address))
                     {
-                        m_engines.Remove(address);
+                        engine.Stop();
+                        m_engines.Remove(engine);
                         return;
                     }
                 }
@@ -481,8 +482,13 @@ namespace CatchServerObj
                         if (!found)
                         {
                             NewServerAddedToCnfgFile(newServerAdd, newServerType);
-                            check = false;
-                            break;
+                            // A system that got no monitor is tried again on the next pass, after
+                            // the sleep, and does not hold back the systems after it.
+                            if (m_serverMap.ContainsKey(newServerAdd))
+                            {
+                                check = false;
+                                break;
+                            }
                         }
                     }
                 }

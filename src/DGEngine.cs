@@ -69,7 +69,7 @@ namespace CatchServerObj
         private void PullThreadProc()
         {
             // Spots are enumerated every 30 s; after a parse error the retry comes after 10 s.
-            while (true)
+            while (!m_stop)
             {
                 try
                 {
@@ -139,12 +139,12 @@ namespace CatchServerObj
                     m_manager.GetLog().LogMsg(EntryPtMsgType.eeError, 0, string.Format("Failed to enumerate spots from catch server at {0}. Ex: {1}", m_address, ex.Message));
                     Thread.Sleep(30 * 1000);
                 }
-            }//while(true)
+            }//while(!m_stop)
         }
 
         private void IngestThreadProc()
         {
-            while (true)
+            while (!m_stop)
             {
                 string strHouID = "";
                 bool usable = true;
@@ -185,6 +185,9 @@ namespace CatchServerObj
                         try
                         {
                             IngestAsset(strHouID, (string)m_metadataList[strHouID], out transferToken);
+
+                            // Check transfer progress
+                            WaitForXfrComplete(transferToken);
                         }
                         catch (COMException ex)
                         {
@@ -204,9 +207,6 @@ namespace CatchServerObj
                         {
                             HandleXfrErr(strHouID);                       
                         }
-                        
-                        // Check transfer progress
-                        WaitForXfrComplete(transferToken);
                     }// if()
                     else
                     {
@@ -359,7 +359,7 @@ namespace CatchServerObj
                         // For example, path "D:\spots" and spot XML "<spot>...</spot>" give
                         // "<spotxml><media_path>D:\spots</media_path><spot>...</spot></spotxml>",
                         // which IngestAsset reads back.
-                        m_metadataList.Add(strHouID, "<spotxml><media_path>" + mediaPath + "</media_path>" + spotXml + "</spotxml>");
+                        m_metadataList.Add(strHouID, "<spotxml><media_path>" + System.Security.SecurityElement.Escape(mediaPath) + "</media_path>" + spotXml + "</spotxml>");
                     }
                 }
             }

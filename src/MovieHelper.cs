@@ -70,27 +70,33 @@ namespace CatchServerObj
             // literal.
             string query = string.Format("Movie.name not like '~%' and Movie.binId = '{0}' ORDER BY Movie.lastChangedTime ASC", binId == null ? null : binId.Replace("'", "''"));
             int queryId = m_mediaMgr.SelectAssets(query, ref lockId);
-            query = "name";
-            object movieNames = null;
-            m_mediaMgr.GetResultProperty(queryId, query, 0, m_numClipsToRemove, out lockId, out movieNames);
-            object[] movieList = (object[])movieNames;
-
             bool bAllDeleted = true;
-            foreach (object[] clips in movieList)
+            try
             {
-                try
+                query = "name";
+                object movieNames = null;
+                m_mediaMgr.GetResultProperty(queryId, query, 0, m_numClipsToRemove, out lockId, out movieNames);
+                object[] movieList = (object[])movieNames;
+
+                foreach (object[] clips in movieList)
                 {
-                    m_mediaMgr.DeleteAsset(string.Format("edl/cmf//localhost/V:/{0}/{1}", catchServerBin, clips[0]));
-                }
-                catch (Exception)
-                {
-                    m_log.LogMsg(EntryPtMsgType.Error, 0, string.Format("Failed to delete movie V:/{0}/{1}", catchServerBin, clips[0]));
-                    bAllDeleted = false;
-                    m_numClipsToRemove++;
+                    try
+                    {
+                        m_mediaMgr.DeleteAsset(string.Format("edl/cmf//localhost/V:/{0}/{1}", catchServerBin, clips[0]));
+                    }
+                    catch (Exception)
+                    {
+                        m_log.LogMsg(EntryPtMsgType.Error, 0, string.Format("Failed to delete movie V:/{0}/{1}", catchServerBin, clips[0]));
+                        bAllDeleted = false;
+                        m_numClipsToRemove++;
+                    }
                 }
             }
+            finally
+            {
+                m_mediaMgr.CloseResults(queryId);
+            }
 
-            m_mediaMgr.CloseResults(queryId);
             if (bAllDeleted)
             {
                 m_numClipsToRemove = m_originNumClipsToRemove;
@@ -99,8 +105,7 @@ namespace CatchServerObj
 
         public bool BinExist(string groupName)
         {
-            // The bin check uses the "edl/" prefix, not the "bin/" prefix used in RemoveOldClips.
-            string binFullName = "edl/cmf//localhost/V:/" + groupName;
+            string binFullName = "bin/cmf//localhost/V:/" + groupName;
             return m_mediaMgr.BinExists(binFullName);
         }
 

@@ -329,7 +329,7 @@ namespace CatchServerObj
             lock (this)
             {
                 HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(
-                    m_baseAddress + "/cgi-bin/nph-wwwbrowse?filter_attrib=9&isci=" + isci);
+                    m_address.Substring(0, m_address.IndexOf("?")) + "?filter_attrib=9&isci=" + isci);
                 webRequest.Proxy = WebRequest.GetSystemWebProxy();
                 webRequest.Credentials = CredentialCache.DefaultCredentials;
 
@@ -391,13 +391,18 @@ namespace CatchServerObj
                     }
 
                     XmlTextReader xmlReader = new XmlTextReader(new StringReader(spotsXml));
-                    while (xmlReader.Read())
+                    while (!xmlReader.EOF)
                     {
                         XmlNodeType nType = xmlReader.NodeType;
 
+                        // ReadOuterXml already moves the reader to the node after the spot.
                         if (nType == XmlNodeType.Element && xmlReader.Name.Equals("spot"))
                         {
                             CheckSpot(xmlReader.ReadOuterXml());
+                        }
+                        else
+                        {
+                            xmlReader.Read();
                         }
                     }
 

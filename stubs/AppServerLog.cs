@@ -35,17 +35,23 @@ namespace GrassValley.Mseries.AppServerLog
 
         public bool Contains(string text)
         {
+            return Count(text) > 0;
+        }
+
+        public int Count(string text)
+        {
+            int count = 0;
             lock (m_messages)
             {
                 foreach (string line in m_messages)
                 {
                     if (line.Contains(text))
                     {
-                        return true;
+                        count++;
                     }
                 }
             }
-            return false;
+            return count;
         }
     }
 }

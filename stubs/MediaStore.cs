@@ -1,6 +1,6 @@
 // Stand-in for the application server's media store: the bins and clips of volume V:, kept in
 // memory, each clip with its lastChangedTime and its extension XML. Names are taken by the part
-// after "V:/", that is "<bin>" or "<bin>/<clip>".
+// after "V:/", that is "<bin>" or "<bin>/<clip>"; BinExists answers only names of bins ("bin/...").
 using System;
 using System.Collections;
 using System.Text.RegularExpressions;
@@ -80,7 +80,7 @@ namespace GrassValley.Mseries.MediaMgr
         {
             lock (m_bins)
             {
-                return m_bins.ContainsKey(SplitName(name)[0]);
+                return name.StartsWith("bin/") && m_bins.ContainsKey(SplitName(name)[0]);
             }
         }
 

@@ -1,5 +1,8 @@
 using System;
+using System.Collections;
 using System.IO;
+using System.Reflection;
+using System.Threading;
 using GrassValley.Mseries.AppServer;
 using GrassValley.Mseries.MediaMgr;
 using Stubs;
@@ -45,14 +48,21 @@ namespace CatchServerObj.Tests
             string type = "", xml = "";
             engine.EnumerateAssets(dgOut.GetAddress(), out type, out xml);
             Assert.Equal(Utils.DG_SYSTEM, type);
+            ArrayList engines = (ArrayList)Helpers.GetField(engine, "m_engines");
+            DGEngine outEngine = (DGEngine)engines[0];
+            Thread outIngestThread = (Thread)typeof(DGEngine).GetField("m_ingestThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(outEngine);
 
-            File.Copy(Helpers.WriteConfig("1000", dgIn.GetAddress(), Utils.DG_SYSTEM), cnfgFile, true);
+            // dgOut turns into a Vyvx System, and a system of an unknown type is listed.
+            File.Copy(Helpers.WriteConfig("1000", dgIn.GetAddress(), Utils.DG_SYSTEM, dgOut.GetAddress(), Utils.VYVX_SYSTEM, "127.0.0.1:3", "Other System"), cnfgFile, true);
 
-            Assert.True(Helpers.WaitUntil(() => { engine.EnumerateAssets(dgIn.GetAddress(), out type, out xml); return type == Utils.DG_SYSTEM; }, 60));
+            Assert.True(Helpers.WaitUntil(() => { engine.EnumerateAssets(dgIn.GetAddress(), out type, out xml); lock (engines) { return type == Utils.DG_SYSTEM && engines.Count == 2 && !engines.Contains(outEngine); } }, 60));
             Assert.Contains("<isci>ISCI_IN</isci>", xml);
+            Assert.True(appServer.GetLog().Count("has an unknown type Other System") <= 3);
+            Assert.Single(engines.ToArray(), e => e is VyvxEngine && ((VyvxEngine)e).GetAddress() == dgOut.GetAddress());
             engine.EnumerateAssets(dgOut.GetAddress(), out type, out xml);
-            Assert.Equal("", type);
+            Assert.Equal(Utils.VYVX_SYSTEM, type);
             Assert.Equal("", xml);
+            Assert.True(Helpers.WaitUntil(() => !outIngestThread.IsAlive, 15));
             dgOut.Stop();
             dgIn.Stop();
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Reflection;
 using GrassValley.Mseries.AppServer;
 using GrassValley.Mseries.MediaMgr;
 using Stubs;
@@ -13,9 +14,10 @@ namespace CatchServerObj.Tests
         public void ServerListAnswersConfiguredSystemsAndMonitorPingsDG()
         {
             // The address is written with "http://" to have letters whose case can change; the spots
-            // have empty house ids, so they are listed and never ingested.
-            string[] sd = { Helpers.Spot("", "SD1", "sd1.mpg") };
-            string[] hd720p = { Helpers.Spot("", "HD720", "hd720.mpg") };
+            // have empty house ids, so they are listed and never ingested. SD lists none, so a lookup
+            // must reach the HD formats, and the second 720p spot is the newest.
+            string[] sd = { };
+            string[] hd720p = { Helpers.Spot("", "HD720", "hd720.mpg"), Helpers.Spot("", "HD720B", "hd720b.mpg").Replace("2026-12-01", "2026-12-02") };
             string[] hd1080i = { Helpers.Spot("", "HD1080", "hd1080.mpg") };
             DGServer dg = Helpers.StartDG(sd, hd720p, hd1080i);
             string dgAddress = "http://" + dg.GetAddress();
@@ -36,6 +38,11 @@ namespace CatchServerObj.Tests
             Assert.Equal("", xml);
 
             DGMonitor monitor = (DGMonitor)((Hashtable)Helpers.GetField(engine, "m_serverMap"))[dgAddress];
+            monitor.GetAssetXml("HD720B", out xml);
+            Assert.Contains("<isci>HD720B</isci>", xml);
+            object hd720pMonitor = ((Array)typeof(DGMonitor).GetField("m_subMonitors", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(monitor)).GetValue(1);
+            FieldInfo lastArrival = typeof(DGSubMonitor).GetField("m_lastArrivalTime", BindingFlags.NonPublic | BindingFlags.Instance);
+            Assert.True(Helpers.WaitUntil(() => (DateTime)lastArrival.GetValue(hd720pMonitor) == new DateTime(2026, 12, 2, 10, 0, 0), 5));
             Assert.True(monitor.IsAlive());
             dg.Stop();
             Assert.False(monitor.IsAlive());
@@ -52,7 +59,8 @@ namespace CatchServerObj.Tests
                 Helpers.Spot(null, "ISCI2", "noid.mpg"),
                 Helpers.Spot("INCATCH", "ISCI3", "incatch.mpg"),
                 Helpers.Spot("INSHALLOW", "ISCI4", "inshallow.mpg"),
-                Helpers.Spot("NOMEDIA", "ISCI5", "nomedia.mpg")
+                Helpers.Spot("NOMEDIA", "ISCI5", "nomedia.mpg"),
+                Helpers.Spot("NOFILE", "ISCI6", null)
             };
             DGServer dg = Helpers.StartDG(sd, new string[0], new string[0], "new.mpg", "noid.mpg", "incatch.mpg", "inshallow.mpg");
             AppServer appServer = new AppServer();
@@ -64,7 +72,9 @@ namespace CatchServerObj.Tests
 
             Helpers.Start(appServer, Helpers.WriteConfig("1000", dg.GetAddress(), Utils.DG_SYSTEM));
 
-            Assert.True(Helpers.WaitUntil(() => store.AssetExists(Helpers.ClipName(Helpers.SHALLOW_BIN, "NEW")) && appServer.GetLog().Contains("Failed to ingest the clip 'NOMEDIA'"), 60));
+            Assert.True(Helpers.WaitUntil(() => store.AssetExists(Helpers.ClipName(Helpers.SHALLOW_BIN, "NEW")) && appServer.GetLog().Contains("Failed to ingest the clip 'NOMEDIA'")
+                && appServer.GetLog().Contains("Failed to ingest the clip 'NOFILE'"), 60));
+            Assert.False(appServer.GetLog().Contains("Failed to ingest the clip ''"));
             Assert.True(appServer.GetLog().Contains("Succeeded to ingest the spot --- NEW"));
             Assert.Equal(@"<spotxml><media_path>D:\spots</media_path>" + ingested + "</spotxml>", store.GetExtensionXml(Helpers.ClipName(Helpers.CATCH_BIN, "NEW")));
             int count = 0;

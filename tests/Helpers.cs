@@ -91,12 +91,13 @@ namespace CatchServerObj.Tests
         }
 
         /// <summary>
-        /// A spot as a DG system lists it; a null house id leaves the element out.
+        /// A spot as a DG system lists it; a null house id or file name leaves the element out.
         /// </summary>
         public static string Spot(string houseId, string isci, string fileName)
         {
             string houseIdXml = houseId == null ? "" : "<house_id>" + houseId + "</house_id>";
-            return "<spot>" + houseIdXml + "<isci>" + isci + "</isci><file_name>" + fileName + "</file_name><arrival_date_time>2026-12-01 10:00:00</arrival_date_time></spot>";
+            string fileNameXml = fileName == null ? "" : "<file_name>" + fileName + "</file_name>";
+            return "<spot>" + houseIdXml + "<isci>" + isci + "</isci>" + fileNameXml + "<arrival_date_time>2026-12-01 10:00:00</arrival_date_time></spot>";
         }
 
         /// <summary>

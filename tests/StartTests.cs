@@ -27,7 +27,7 @@ namespace CatchServerObj.Tests
 
             CatchServerObj engine = Helpers.Start(appServer, Helpers.WriteConfig(null));
 
-            Assert.True(store.BinExists("edl/cmf//localhost/V:/" + Helpers.SHALLOW_BIN));
+            Assert.True(store.BinExists("bin/cmf//localhost/V:/" + Helpers.SHALLOW_BIN));
             Assert.True(store.AssetExists(Helpers.ClipName(Helpers.CATCH_BIN, "KEPT")));
             Assert.Equal(1000, Helpers.GetField(engine, "m_capacity"));
             Assert.True(appServer.GetLog().Contains("Failed to get capacity setting of catch server bin from configuration file. Will use default value."));
