@@ -86,7 +86,7 @@ namespace CatchServerObj
                     }
                     catch (Exception)
                     {
-                        m_log.LogMsg(EntryPtMsgType.Error, 0, string.Format("Failed to delete movie V:/{0}/{1}", catchServerBin, clips[0]));
+                        m_log.LogMsg(EntryPtMsgType.eeError, 0, string.Format("Failed to delete movie V:/{0}/{1}", catchServerBin, clips[0]));
                         bAllDeleted = false;
                         m_numClipsToRemove++;
                     }

@@ -76,7 +76,7 @@ namespace CatchServerObj
             }
             catch (Exception ex)
             {
-                m_log.LogMsg(EntryPtMsgType.Error, 0, string.Format("Failed to ping the DG system at {0}. Ex: {1}", m_address, ex.Message));
+                m_log.LogMsg(EntryPtMsgType.eeError, 0, string.Format("Failed to ping the DG system at {0}. Ex: {1}", m_address, ex.Message));
                 return (false);
             }
 
@@ -184,7 +184,7 @@ namespace CatchServerObj
                 }
                 catch(Exception ex)
                 {
-                    m_log.LogMsg(EntryPtMsgType.Error, 0, string.Format("Failed to ping the monitored DG system at {0}. Ex: {1}", m_address, ex.Message));
+                    m_log.LogMsg(EntryPtMsgType.eeError, 0, string.Format("Failed to ping the monitored DG system at {0}. Ex: {1}", m_address, ex.Message));
                 }
             }
             while (true);
@@ -314,7 +314,7 @@ namespace CatchServerObj
             }
             catch (Exception ex)
             {
-                m_log.LogMsg(EntryPtMsgType.Error, 0, string.Format("Failed to enumerate assets on catch server {0}. Ex: {1}", m_address, ex.Message));
+                m_log.LogMsg(EntryPtMsgType.eeError, 0, string.Format("Failed to enumerate assets on catch server {0}. Ex: {1}", m_address, ex.Message));
                 throw (ex);
             }
         }
@@ -411,7 +411,7 @@ namespace CatchServerObj
                 }
                 catch (Exception ex)
                 {
-                    m_log.LogMsg(EntryPtMsgType.Error, 0, string.Format("Failed to get new assets on the DG system at {0}. Ex: {1}", m_address, ex.Message));
+                    m_log.LogMsg(EntryPtMsgType.eeError, 0, string.Format("Failed to get new assets on the DG system at {0}. Ex: {1}", m_address, ex.Message));
                 }
 
                 Thread.Sleep(15000);

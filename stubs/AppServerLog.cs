@@ -10,8 +10,7 @@ namespace GrassValley.Mseries.AppServerLog
         eeMsg,
         eeWarning,
         eeError,
-        eeException,
-        Error = eeError
+        eeException
     }
 
     public interface IAppServerLog
