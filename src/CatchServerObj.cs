@@ -265,7 +265,7 @@ namespace CatchServerObj
                 else if (systemType == Utils.VYVX_SYSTEM)
                 {
                     VyvxEngine engine = new VyvxEngine(this, address);
-                    engine.Initialze();
+                    engine.Initialize();
                     lock (m_engines)
                     {
                         m_engines.Add(engine);

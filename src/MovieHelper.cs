@@ -111,8 +111,8 @@ namespace CatchServerObj
 
         public bool AssetExist(string groupName, string clipName)
         {
-            string assetFullNmae = string.Format("edl/cmf//localhost/V:/{0}/{1}", groupName, clipName);
-            return m_mediaMgr.AssetExists(assetFullNmae);
+            string assetFullName = string.Format("edl/cmf//localhost/V:/{0}/{1}", groupName, clipName);
+            return m_mediaMgr.AssetExists(assetFullName);
         }
 
         public void SetMovieExtension(string catchServerBin, string clipName, string extensionXml)

@@ -1,7 +1,7 @@
 namespace CatchServerObj
 {
 	/// <summary>
-	/// The manager argument is not stored, and Initialze does nothing.
+	/// The manager argument is not stored, and Initialize does nothing.
 	/// </summary>
 	public class VyvxEngine:BaseEngine
 	{
@@ -10,7 +10,7 @@ namespace CatchServerObj
             m_address = address;
         }
 
-        public void Initialze()
+        public void Initialize()
         {
         }
     }

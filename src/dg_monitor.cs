@@ -323,7 +323,7 @@ namespace CatchServerObj
         /// Get the asset for the specified ISCI
         /// </summary>
         /// <param name="isci"></param>
-        /// <param name="asssetXml"></param>
+        /// <param name="assetXml"></param>
         public void GetAssetXml(string isci, out string assetXml)
         {
             lock (this)
