@@ -126,9 +126,9 @@ namespace CatchServerObj
         }
 
         /// <summary>
-        /// Get event logger
+        /// Get the AppServer log
         /// </summary>
-        public IAppServerLog GetEventLogger()
+        public IAppServerLog GetLog()
         {
             return m_log;
         }
@@ -214,7 +214,7 @@ namespace CatchServerObj
         {
             m_monitor = monitor;
             m_bAlive = true;
-            m_log = monitor.GetEventLogger();
+            m_log = monitor.GetLog();
 
             if (!address.ToLower().StartsWith("http://"))
             {
