@@ -193,7 +193,7 @@ namespace CatchServerObj
                         {
                             // When the queue is full, the spot is left in the list with no failure
                             // counted, so it is tried again later.
-                            if (((uint)Utils.EXCEED_QUEUE_CAPACITY_ERR) == ((uint)(ex.ErrorCode)))
+                            if (Utils.EXCEED_QUEUE_CAPACITY_ERR == (uint)ex.ErrorCode)
                             {
                                 m_manager.GetLog().LogMsg(EntryPtMsgType.eeWarning, 0, "The transfer queue is full. Will retry ingest later.");
                                 Thread.Sleep(5 * 1000);    // Wait for 5 seconds.
@@ -377,9 +377,9 @@ namespace CatchServerObj
             IDictionaryEnumerator iDE = m_metadataList.GetEnumerator();
             while (iDE.MoveNext())
             {
-                if (((string)(iDE.Key)).Equals(clipName))
+                if (((string)iDE.Key).Equals(clipName))
                 {
-                    return (string)(iDE.Value);
+                    return (string)iDE.Value;
                 }
             }
 
@@ -470,7 +470,7 @@ namespace CatchServerObj
                     IDictionaryEnumerator iDE = m_spotList.GetEnumerator();
                     while (iDE.MoveNext())
                     {
-                        if (((string)iDE.Key).ToString().Equals(clipName))
+                        if (((string)iDE.Key).Equals(clipName))
                         {
                             int num = (int)iDE.Value;
                             // The entry is removed before it is re-added, which lets the loop
