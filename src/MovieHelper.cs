@@ -73,9 +73,8 @@ namespace CatchServerObj
             bool bAllDeleted = true;
             try
             {
-                query = "name";
                 object movieNames = null;
-                m_mediaMgr.GetResultProperty(queryId, query, 0, m_numClipsToRemove, out lockId, out movieNames);
+                m_mediaMgr.GetResultProperty(queryId, "name", 0, m_numClipsToRemove, out lockId, out movieNames);
                 object[] movieList = (object[])movieNames;
 
                 foreach (object[] clips in movieList)

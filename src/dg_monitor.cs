@@ -426,7 +426,7 @@ namespace CatchServerObj
         {
             XmlDocument doc = new XmlDocument();
             doc.LoadXml(spotXml);
-            DateTime arrivalTime = DateTime.Parse(doc.SelectSingleNode("descendant::arrival_date_time").InnerText);
+            DateTime arrivalTime = DateTime.Parse(doc.SelectSingleNode("descendant::" + Utils.ARRIVAL_TIME_TAG).InnerText);
             if (DateTime.Compare(arrivalTime, m_lastArrivalTime) <= 0)
             {
                 return;
