@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.IO;
-using System.Reflection;
 using System.Threading;
 using GrassValley.Mseries.AppServer;
 using GrassValley.Mseries.MediaMgr;
@@ -50,7 +49,7 @@ namespace CatchServerObj.Tests
             Assert.Equal(Utils.DG_SYSTEM, type);
             ArrayList engines = (ArrayList)Helpers.GetField(engine, "m_engines");
             DGEngine outEngine = (DGEngine)engines[0];
-            Thread outIngestThread = (Thread)typeof(DGEngine).GetField("m_ingestThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(outEngine);
+            Thread outIngestThread = (Thread)Helpers.GetField(outEngine, "m_ingestThread");
 
             // dgOut turns into a Vyvx System, and a system of an unknown type is listed.
             File.Copy(Helpers.WriteConfig("1000", dgIn.GetAddress(), Utils.DG_SYSTEM, dgOut.GetAddress(), Utils.VYVX_SYSTEM, "127.0.0.1:3", "Other System"), cnfgFile, true);

@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using System.Reflection;
 using GrassValley.Mseries.AppServer;
 using GrassValley.Mseries.MediaMgr;
 using Stubs;
@@ -40,9 +39,8 @@ namespace CatchServerObj.Tests
             DGMonitor monitor = (DGMonitor)((Hashtable)Helpers.GetField(engine, "m_serverMap"))[dgAddress];
             monitor.GetAssetXml("HD720B", out xml);
             Assert.Contains("<isci>HD720B</isci>", xml);
-            object hd720pMonitor = ((Array)typeof(DGMonitor).GetField("m_subMonitors", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(monitor)).GetValue(1);
-            FieldInfo lastArrival = typeof(DGSubMonitor).GetField("m_lastArrivalTime", BindingFlags.NonPublic | BindingFlags.Instance);
-            Assert.True(Helpers.WaitUntil(() => (DateTime)lastArrival.GetValue(hd720pMonitor) == new DateTime(2026, 12, 2, 10, 0, 0), 5));
+            DGSubMonitor hd720pMonitor = ((DGSubMonitor[])Helpers.GetField(monitor, "m_subMonitors"))[1];
+            Assert.True(Helpers.WaitUntil(() => (DateTime)Helpers.GetField(hd720pMonitor, "m_lastArrivalTime") == new DateTime(2026, 12, 2, 10, 0, 0), 5));
             Assert.True(monitor.IsAlive());
             dg.Stop();
             Assert.False(monitor.IsAlive());

@@ -52,9 +52,9 @@ namespace CatchServerObj.Tests
             return engine;
         }
 
-        public static object GetField(CatchServerObj engine, string name)
+        public static object GetField(object target, string name)
         {
-            return typeof(CatchServerObj).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(engine);
+            return target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(target);
         }
 
         private static void SetField(CatchServerObj engine, string name, object value)
